@@ -30,7 +30,7 @@ public partial class MainWindow : Window, IUserInteraction
 
     /// <summary>Asks the user for the login, with <see cref="CredentialsWindow"/>.</summary>
     public async Task<(string User, string Password)?> AskCredentialsAsync(
-        Uri location, string defaultUser, int attempt)
+        Uri location, string? defaultUser, int attempt)
         => await new CredentialsWindow(location, defaultUser, attempt).ShowDialog<(string, string)?>(this);
 
     public async Task<string?> PickOutputZipAsync(string currentPath)
