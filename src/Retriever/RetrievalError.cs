@@ -32,7 +32,7 @@ public sealed record RetrievalError(RetrievalErrorKind Kind, string Summary, IRe
     HttpStatusCode? status = chain.OfType<HttpRequestException>().Select(e => e.StatusCode).FirstOrDefault(code => code is not null);
 
     (RetrievalErrorKind kind, string summary) =
-      chain.Any(e => e is AuthenticationException) ? (RetrievalErrorKind.CertificateInvalid, $"The certificate of the server of {url} cannot be checked as valid.")
+      chain.Any(e => e is AuthenticationException) ? (RetrievalErrorKind.CertificateInvalid, $"The server of {url} has a certificate that cannot be checked as valid.")
       : status == HttpStatusCode.Unauthorized ? (RetrievalErrorKind.CredentialsRequired, $"The server of {url} did not accept the sign-in.")
       : status is HttpStatusCode.NotFound or HttpStatusCode.Gone || chain.Any(e => e is FileNotFoundException or DirectoryNotFoundException)
         ? (RetrievalErrorKind.NotFound, $"{url} or a document it imports was not found.")

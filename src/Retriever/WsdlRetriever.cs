@@ -116,7 +116,7 @@ public sealed class WsdlRetriever {
       .Select(element => element.Name == Wsdl + "import" ? element.Attribute("location")
         : element.Name.Namespace == Xsd && element.Name.LocalName is "import" or "include" or "redefine" ? element.Attribute("schemaLocation")
         : null)
-      .Where(attribute => attribute is not null && attribute.Value.Trim().Length > 0)
-      .ToList()!;
+      .OfType<XAttribute>()
+      .Where(attribute => attribute.Value.Trim().Length > 0);
   }
 }
