@@ -39,18 +39,10 @@ public sealed class RetrievedWsdl {
   /// </summary>
   public async Task SaveZipAsync(string zipPath, CancellationToken cancellationToken) {
     await using var stream = new FileStream(zipPath, FileMode.Create, FileAccess.Write);
-    try {
-      await using var zip = new ZipArchive(stream, ZipArchiveMode.Create);
-      foreach (RetrievedFile file in this.Files) {
-        await using Stream entry = await zip.CreateEntry(file.Name).OpenAsync(cancellationToken);
-        await file.Document.SaveAsync(entry, SaveOptions.DisableFormatting, cancellationToken);
-      }
-    }
-    catch {
-      // A half-written zip is no use to anyone.
-      stream.Close();
-      File.Delete(zipPath);
-      throw;
+    await using var zip = new ZipArchive(stream, ZipArchiveMode.Create);
+    foreach (RetrievedFile file in this.Files) {
+      await using Stream entry = await zip.CreateEntry(file.Name).OpenAsync(cancellationToken);
+      await file.Document.SaveAsync(entry, SaveOptions.DisableFormatting, cancellationToken);
     }
   }
 
