@@ -8,15 +8,15 @@ namespace CyreBex.WsdlUtil.Gui;
 /// An ICommand whose action can be an awaited async method.
 /// </summary>
 public sealed class Command : ICommand {
-  private Func<Task> execute;
-  private Func<bool> canExecute;
+  private readonly Func<Task> execute;
+  private readonly Func<bool> canExecute;
 
   public Command(Func<Task> execute, Func<bool> canExecute) {
     this.execute = execute;
     this.canExecute = canExecute;
   }
 
-  public event System.EventHandler? CanExecuteChanged;
+  public event EventHandler? CanExecuteChanged;
 
   public bool CanExecute(object? parameter) {
     return this.canExecute();
@@ -39,6 +39,6 @@ public sealed class Command : ICommand {
   /// changes.
   /// </summary>
   public void RaiseCanExecuteChanged() {
-    this.CanExecuteChanged?.Invoke(this, System.EventArgs.Empty);
+    this.CanExecuteChanged?.Invoke(this, EventArgs.Empty);
   }
 }
