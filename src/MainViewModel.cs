@@ -46,7 +46,7 @@ public sealed class MainViewModel : System.ComponentModel.INotifyPropertyChanged
       return Task.CompletedTask;
     }, () => this.IsBusy);
     this.OpenWsdlFileCommand = new Command(this.OpenWsdlFileAsync, () => !this.IsBusy);
-    this.BrowseOutputCommand = new Command(this.OpenOutputFolderAsync, () => !this.IsBusy);
+    this.BrowseOutputCommand = new Command(this.BrowseOutputAsync, () => !this.IsBusy);
     this.ShowZipCommand = new Command(() => ui.ShowInFolderAsync(this.SavedZipPath!), () => this.SavedZipPath is not null);
   }
 
@@ -216,7 +216,7 @@ public sealed class MainViewModel : System.ComponentModel.INotifyPropertyChanged
   /// <summary>
   /// Asks where the zip is to be saved, starting from where it is currently aimed.
   /// </summary>
-  private async Task OpenOutputFolderAsync() {
+  private async Task BrowseOutputAsync() {
     string? path = await ui.PickOutputZipAsync(this.OutputPath);
     if (path is not null)
       this.OutputPath = path;
