@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Net;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using CyreBex.Clients.Retriever;
 
 namespace CyreBex.WsdlUtil.Gui;
@@ -13,7 +15,7 @@ namespace CyreBex.WsdlUtil.Gui;
 /// <summary>
 /// What the window shows.
 /// </summary>
-public sealed class MainViewModel : System.ComponentModel.INotifyPropertyChanged {
+public sealed class MainViewModel : INotifyPropertyChanged {
   private readonly IUserInteraction ui;
 
   private CancellationTokenSource? cancellation;
@@ -50,7 +52,7 @@ public sealed class MainViewModel : System.ComponentModel.INotifyPropertyChanged
     this.ShowZipCommand = new Command(() => ui.ShowInFolderAsync(this.SavedZipPath!), () => this.SavedZipPath is not null);
   }
 
-  public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+  public event PropertyChangedEventHandler? PropertyChanged;
 
   /// <summary>
   /// The program's version, from the assembly – given by the build, not typed in.
@@ -269,7 +271,7 @@ public sealed class MainViewModel : System.ComponentModel.INotifyPropertyChanged
     this.Log.Add(new LogEntry(text, kind));
   }
 
-  private bool Set<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null) {
+  private bool Set<T>(ref T field, T value, [CallerMemberName] string? propertyName = null) {
     // An equal value raises no notification and returns false, so callers skip their follow-up
     // work.
     if (EqualityComparer<T>.Default.Equals(field, value))
@@ -280,6 +282,6 @@ public sealed class MainViewModel : System.ComponentModel.INotifyPropertyChanged
   }
 
   private void OnPropertyChanged(string? propertyName) {
-    this.PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+    this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
   }
 }
