@@ -210,7 +210,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
   /// Lets the WSDL be picked on this computer instead of typed as an address.
   /// </summary>
   private async Task OpenWsdlFileAsync() {
-    string? path = await ui.PickWsdlFileAsync();
+    string? path = await this.ui.PickWsdlFileAsync();
     if (path is not null)
       this.Location = path;
   }
@@ -219,7 +219,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
   /// Asks where the zip is to be saved, starting from where it is currently aimed.
   /// </summary>
   private async Task BrowseOutputAsync() {
-    string? path = await ui.PickOutputZipAsync(this.OutputPath);
+    string? path = await this.ui.PickOutputZipAsync(this.OutputPath);
     if (path is not null)
       this.OutputPath = path;
   }
@@ -262,7 +262,7 @@ public sealed class MainViewModel : INotifyPropertyChanged {
         if (this.credentialsDeclined)
           this.Add(LogKind.Info, "The server requires a user name and password.");
         else
-          Add(LogKind.Info, "The server refused the user name and password.");
+          this.Add(LogKind.Info, "The server refused the user name and password.");
         break;
     }
   }
